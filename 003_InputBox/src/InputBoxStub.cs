@@ -1,0 +1,9 @@
+namespace InputBox
+{
+    /// <summary>
+    /// Holds no members; nothing in this code refers to it.
+    /// </summary>
+    public class InputBoxStub
+    {
+    }
+}
