@@ -12,7 +12,6 @@ using System.IO;
 using System.IO.Packaging;
 using System.Windows.Xps;
 using System.Windows.Xps.Packaging;
-using IPSCore;
 using Stretch = System.Windows.Media.Stretch;
 
 namespace WinPrinterOutput

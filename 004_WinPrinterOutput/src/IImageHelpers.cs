@@ -16,13 +16,13 @@ namespace WinPrinterOutput
 
     public interface IImageHelpers
     {
-        (BitmapFrame frame, ColorContext inputColorContext) GetBitmapFrameWithContext(Stream stream);
+        (BitmapFrame frame, ColorContext colorContext) GetBitmapFrameWithContext(Stream stream);
         /// <summary>
         /// count is given as 3 by default.
         /// </summary>
         Stream GetFileStream(string fileName, int count = 3);
 
-        (BitmapSource bitmapSource, ColorContext) GetBitmapsource(BitmapSource bitmapSource,
+        (BitmapSource bitmapSource, ColorContext colorProfile) GetBitmapsource(BitmapSource bitmapSource,
             ColorContext colorContext, ProfileSettings profileSettings, IntSize productSizePx, bool printJobInvert,
             AdjustValuesEventArgs printJobAdjustValues, bool fill2Product);
     }

@@ -32,6 +32,6 @@ namespace WinPrinterOutput
 
         public CropParameter GetCropParameter(Rect pageRect96, Size pageSize, int dpi);
         
-        (Size, bool) GetProductSized2Page(Size pageSize96, Size productSize96);
+        (Size size, bool exceeds) GetProductSized2Page(Size pageSize96, Size productSize96);
     }
 }

@@ -5,7 +5,6 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using IPSCore;
 
 namespace WinPrinterOutput
 {
@@ -16,7 +15,6 @@ namespace WinPrinterOutput
     using System.Windows;
     using System.Windows.Media;
     using System.Windows.Media.Imaging;
-    using IPSCore;
 
     /// <summary>
     /// Loads images with retries and rotates, scales and crops them to a product pixel size.

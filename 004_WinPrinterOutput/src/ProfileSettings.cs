@@ -1,7 +1,6 @@
 namespace WinPrinterOutput
 {
     using System.IO;
-    using IPSCore;
 
     /// <summary>
     /// ICC profile choice; a File choice without an existing file reads as None.

@@ -137,7 +137,7 @@ namespace WinPrinterOutput
         /// Returns the product size turned to match the page orientation and clipped to the page,
         /// plus a flag that is true when either side had to be clipped.
         /// </summary>
-        public (Size, bool) GetProductSized2Page(Size pageSize96, Size productSize96)
+        public (Size size, bool exceeds) GetProductSized2Page(Size pageSize96, Size productSize96)
         {
             bool isSmaller = false;
             // Turning first lets a landscape product fit a portrait page before the clip test.
