@@ -14,7 +14,7 @@ public class ChartDescriptionProvider
     {
         var chartDescriptions = GetChartDescriptions();
 
-        var filePath = "charts.json";
+        var filePath = Path.Combine("ProfileCharts", "charts.json");
         var json = JsonSerializer.Serialize(chartDescriptions, new JsonSerializerOptions()
         {
             WriteIndented = true
@@ -25,9 +25,7 @@ public class ChartDescriptionProvider
     
     public IList<ChartGroup>? ReadChartDescriptions()
     {
-        // Reads from a ProfileCharts subfolder, while the save writes to the working directory, so
-        // a saved file is not read back unless moved there; both paths are relative to the current
-        // directory.
+        // The file the save writes, relative to the current directory.
         var filePath = Path.Combine("ProfileCharts", "charts.json");
         try
         {
