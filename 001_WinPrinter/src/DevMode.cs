@@ -85,9 +85,8 @@ public static class DevMode
 
     public static byte[] GetDevMode(PrintTicket selectedPrintQueuePrintTicket, PrintQueue selectedPrintQueue)
     {
-        // Uses Name, while PrinterSetup uses FullName; for connected printers the two can differ.
         var printTicketConverter =
-            new PrintTicketConverter(selectedPrintQueue.Name, selectedPrintQueue.ClientPrintSchemaVersion);
+            new PrintTicketConverter(selectedPrintQueue.FullName, selectedPrintQueue.ClientPrintSchemaVersion);
         return printTicketConverter.ConvertPrintTicketToDevMode(selectedPrintQueuePrintTicket, BaseDevModeType.UserDefault);
     }
 
@@ -101,7 +100,7 @@ public static class DevMode
     public static PrintTicket GetPrintTicket(byte[] myDevMode, PrintQueue selectedPrintQueue)
     {
         var printTicketConverter =
-            new PrintTicketConverter(selectedPrintQueue.Name, selectedPrintQueue.ClientPrintSchemaVersion);
+            new PrintTicketConverter(selectedPrintQueue.FullName, selectedPrintQueue.ClientPrintSchemaVersion);
         return printTicketConverter.ConvertDevModeToPrintTicket(myDevMode);
     }
 

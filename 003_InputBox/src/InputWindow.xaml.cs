@@ -92,8 +92,7 @@ namespace InputBox
 
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
-            // Focuses the text box even in list mode, where it is hidden.
-            FocusManager.SetFocusedElement(this, textBoxInput);
+            FocusManager.SetFocusedElement(this, textBoxInput.Visibility == Visibility.Visible ? textBoxInput : comboInput);
         }
     }
 }

@@ -307,9 +307,8 @@ namespace WinPrinterOutput
                 return rect;
             }
             
-            // The choice compares the image height with the product height, not the two aspect
-            // ratios.
-            if (pixelHeight > productSizeScalePx.Height)
+            // Trims the height when the image is relatively taller than the product, else the width.
+            if ((double)pixelHeight / pixelWidth > (double)productSizeScalePx.Height / productSizeScalePx.Width)
                 GetWidth();
             else
                 GetHeight();

@@ -31,8 +31,8 @@ namespace WinPrinterOutput
         /// </summary>
         public async Task<IList<BitmapSource>> GetBitmapSources(IList<WinPrintJob> printJobs, IWinPrintImageProcessor.CropParameter cropParameter, int dpi, bool pageNumber)
         {
-            // With jobs of quantity 2 and 3, totalPages is 5.
-            int totalPages = printJobs.Sum(j => j.Quantity);
+            // The number of jobs, whatever their quantities.
+            int totalPages = printJobs.Count;
             int pageCounter = 0;
             // Create parallel tasks to process each image concurrently
             var tasks = printJobs.Select((job, index) =>
@@ -42,8 +42,8 @@ namespace WinPrinterOutput
                     {
                         return (index, cancelled: true, frames: new List<(BitmapSource bmi, int frameNumber)>());
                     }
-                    // Counts jobs, not copies, so with jobs of quantity 2 and 3 the messages reach
-                    // "2 of 5" at most; Interlocked keeps the count exact across tasks.
+                    // Counts jobs, not copies, so with jobs of quantity 2 and 3 the messages end at
+                    // "2 of 2"; Interlocked keeps the count exact across tasks.
                     var newPageCounter = Interlocked.Increment(ref pageCounter);
                     OnProgressEvent(new WinPrintingEventArgs(SuccessStatus.IsPrinting) { Message = $"Processing image {newPageCounter} of {totalPages}" });
 

@@ -138,7 +138,7 @@ namespace WinPrinterOutput
             cropParameter.Fill2Product = false;
             var yy = await imagePreparer.GetBitmapSources(images, cropParameter, dpi, false);
             Rect pageRect96 = GetPageRect96(printDlg.PrintQueue, printDlg.PrintTicket);
-            FixedDocumentPaginator documentPaginator = new FixedDocumentPaginator(printDlg.PrintQueue?.Name ?? string.Empty, printDlg.PrintTicket);
+            FixedDocumentPaginator documentPaginator = new FixedDocumentPaginator(printDlg.PrintQueue?.FullName ?? string.Empty, printDlg.PrintTicket);
             documentPaginator.PrintProgress += (object sender, (SuccessStatus successStatus, string message) args) =>
             {
                 progress?.Invoke(this, new WinPrintEventArgs { Message = args.message });

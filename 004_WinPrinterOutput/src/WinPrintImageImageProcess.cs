@@ -63,13 +63,13 @@ namespace WinPrinterOutput
             ColorContext whlitecolorContext = new(PixelFormats.Pbgra32);
             IntSize fullPageSizePx = cropParameter.FullPagePrintablePx;
             // A new WriteableBitmap starts with every byte zero, which in Pbgra32 is fully
-            // transparent. The horizontal resolution is dpi while the vertical one is fixed at 96.
+            // transparent.
             WriteableBitmap wb =
                 new(
                     fullPageSizePx.Width,
                     fullPageSizePx.Height,
                     dpi,
-                    96,
+                    dpi,
                     PixelFormats.Pbgra32,
                     null);
             // Frozen so the page can be read from other threads and cannot change after it is
@@ -87,21 +87,21 @@ namespace WinPrinterOutput
             // Example: a 794 x 1123 page at 300 dpi is 794 * 300 / 96 = 2481.25 by 3509.375 pixels
             // before IntSize is applied.
             var fullPageSizePx = new IntSize(dpi / 96d * pageRect96.Width, dpi / 96d * pageRect96.Height);
+            var centreImage = CentreImage;
 
             Rect GetImageInProductRect()
             {
                 
                 if (pageSize96.Width - productSize96.Width < cb96 && pageSize96.Height - productSize96.Height < cb96)
                 {
-                    // This sets the property on the instance, so every later call also centres,
-                    // even for a smaller product.
-                    CentreImage = true;
+                    // Decided for this call only; the instance keeps what the constructor set.
+                    centreImage = true;
                 }
 
                 Rect imageInProdRect96 = new();
                 imageInProdRect96.Width = productSize96.Width;
                 imageInProdRect96.Height = productSize96.Height;
-                if (CentreImage)
+                if (centreImage)
                 {
                     // Offsets are measured from the page rectangle's own size; a product larger
                     // than the page gives negative offsets.
@@ -323,10 +323,9 @@ namespace WinPrinterOutput
             RenderTargetBitmap rtb = new RenderTargetBitmap(widthPx, heightPx, wb.DpiX, wb.DpiY, PixelFormats.Pbgra32);
              rtb.Render(dv);
              
-            // The 25-unit corrections are added to the pixel coordinates without conversion to
-            // pixels, so the real gap shrinks as dpi rises.
-            int xPos = -dxCorrection96 + (int)(productRect96.Left * wb.DpiX / 96);
-            int yPos = dyCorrection96 + (int)(productRect96.Bottom * wb.DpiY / 96) - heightPx;
+            // The 25-unit corrections are converted to pixels like the product rectangle.
+            int xPos = -(int)(dxCorrection96 * wb.DpiX / 96) + (int)(productRect96.Left * wb.DpiX / 96);
+            int yPos = (int)(dyCorrection96 * wb.DpiY / 96) + (int)(productRect96.Bottom * wb.DpiY / 96) - heightPx;
 
             wb.Lock();
             // This writes straight into the back buffer with no bounds check, so the box must lie
@@ -366,8 +365,8 @@ namespace WinPrinterOutput
              
              // Measured from the right edge and moved left by the box width and the border
              // correction.
-             int xPos = dxCorrection96 + (int)(productRect96.Right * wb.DpiX / 96) - (int)widthPx;
-             int yPos = dyCorrection96 + (int)(productRect96.Bottom * wb.DpiY / 96) - (int)heightPx;
+             int xPos = (int)(dxCorrection96 * wb.DpiX / 96) + (int)(productRect96.Right * wb.DpiX / 96) - (int)widthPx;
+             int yPos = (int)(dyCorrection96 * wb.DpiY / 96) + (int)(productRect96.Bottom * wb.DpiY / 96) - (int)heightPx;
 
              wb.Lock();
              rtb.CopyPixels(arrayPrintRect, wb.BackBuffer + yPos * wb.BackBufferStride + xPos * 4,

@@ -8,11 +8,13 @@ public record WinPrintJob(int FrameNum, string ImageFilename,
     int Quantity, bool Invert, AdjustValuesEventArgs? AdjustValues)
 {
     /// <summary>
-    /// Copies and `with` expressions run this constructor; members not assigned here keep their
-    /// defaults.
+    /// Copies and `with` expressions run this constructor.
     /// </summary>
     public WinPrintJob(WinPrintJob original)
     {
+        FrameNum = original.FrameNum;
+        IsIndex = original.IsIndex;
+        DestFileName = original.DestFileName;
         ImageFilename = original.ImageFilename;
         Quantity = original.Quantity;
         AdjustValues = original.AdjustValues;
