@@ -74,8 +74,8 @@ public static class DevMode
 
     public static string[] GetPrinterNames()
     {
-        return GetPrintQueueCollection()
-            .Select(printer => printer.FullName).ToList().ToArray();
+        using var printQueues = GetPrintQueueCollection();
+        return printQueues.Select(printer => printer.FullName).ToList().ToArray();
     }
 
     private static PrintQueueCollection GetPrintQueueCollection()
