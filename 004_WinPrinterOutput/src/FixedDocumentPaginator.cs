@@ -170,8 +170,8 @@ namespace WinPrinterOutput
 
         private void PrintFixedDocument_XPS(FixedDocument doc, string printerName, PrintTicket printTicket, string DocumentName)
         {
-            var localPrintServer = new LocalPrintServer();
-            var printQueue = localPrintServer.GetPrintQueue(printerName);
+            using var localPrintServer = new LocalPrintServer();
+            using var printQueue = localPrintServer.GetPrintQueue(printerName);
             var writer = PrintQueue.CreateXpsDocumentWriter(printQueue);
             // The job description is set on the queue before writing so the spooled job carries
             // the document name.

@@ -53,8 +53,8 @@ class ImagePaginator : DocumentPaginator
     // Gets the DocumentPage for the specified page number.
     public override DocumentPage GetPage(int pageNumber)
     {
-        // Any exception while building a page is reported as "Error" and the page comes back null,
-        // so one bad image does not throw out of the print loop.
+        // Any exception while building a page is reported as "Error" and thrown on, so the print
+        // fails with its cause.
         try
         {
             var visual = WinPrint.GetVisual(imagesList[pageNumber].Image,
@@ -87,7 +87,7 @@ class ImagePaginator : DocumentPaginator
         catch (Exception)
         {
             printProgress?.Invoke(this, new PrintEventArgs { Message = "Error", Page = pageNumber + 1 });
-            return null;
+            throw;
         }
     }
 

@@ -64,7 +64,7 @@ namespace WinPrinterOutput
                             }
                             else
                             {
-                                if (pageNumber) newPageNumber = newPageCounter;
+                                if (pageNumber) newPageNumber = index + 1;
                                 bmi = _imageProcessor.GetBitmapSource(
                                     job.ImageFilename, job.AdjustValues, cropParameter, job.Invert, dpi, newPageNumber);
                             }

@@ -53,13 +53,16 @@ namespace WinPrinterOutput
                 Msg = "Invalid page media size.";
                 return false;
             }
+            // Several copies or duplex, when asked for, replace those of the DEVMODE.
+            if (qty > 1) printTicket.CopyCount = qty;
+            if (isDuplex) printTicket.Duplexing = Duplexing.TwoSidedLongEdge;
             // 300 is used when the ticket gives no positive horizontal resolution; only X is read,
             // so a 600 by 300 ticket gives 600.
             int dpi = 300;
-            PrintServer server = new();
+            using PrintServer server = new();
             // The queue is found by full name among local and connected printers; no match ends
             // with false and an empty Msg.
-            PrintQueue? printQueue = server.GetPrintQueues([EnumeratedPrintQueueTypes.Local, EnumeratedPrintQueueTypes.Connections]).Where(pqs => pqs.FullName == selectedPrinter).FirstOrDefault();
+            using PrintQueue? printQueue = server.GetPrintQueues([EnumeratedPrintQueueTypes.Local, EnumeratedPrintQueueTypes.Connections]).Where(pqs => pqs.FullName == selectedPrinter).FirstOrDefault();
             if (printQueue == null) return false;
             if (printTicket.PageResolution != null && printTicket.PageResolution.X > 0)
             {
@@ -91,8 +94,11 @@ namespace WinPrinterOutput
             {
                 return false;
             }
-            // Computed from the first image and applied to every job.
-            IWinPrintImageProcessor.CropParameter cropParameter = imageProcessInfo.GetCropParameter(pageRect96, imageSize2Page.size, printSizeIn, dpi);
+            // Computed from the first image and applied to every job; fill makes the whole
+            // imageable area the product.
+            IWinPrintImageProcessor.CropParameter cropParameter = fillOption
+                ? imageProcessInfo.GetCropParameter(pageRect96, printSizeIn, dpi)
+                : imageProcessInfo.GetCropParameter(pageRect96, imageSize2Page.size, printSizeIn, dpi);
 
 
 
@@ -215,8 +221,14 @@ namespace WinPrinterOutput
             bi.StreamSource = new FileStream(path, FileMode.Open, FileAccess.Read);
             bi.CreateOptions = BitmapCreateOptions.IgnoreColorProfile;
             bi.CacheOption = BitmapCacheOption.OnLoad;
-            bi.EndInit();
-            bi.StreamSource.Dispose();
+            try
+            {
+                bi.EndInit();
+            }
+            finally
+            {
+                bi.StreamSource.Dispose();
+            }
             return bi;
         }
         private static Size RotatePage(double prodWidth, double prodHeight, double pageWidth, double pageHeight, out bool doRotate)
