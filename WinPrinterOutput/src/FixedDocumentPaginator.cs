@@ -168,14 +168,14 @@ namespace WinPrinterOutput
             }
         }
 
-        private void PrintFixedDocument_XPS(FixedDocument doc, string printerName, PrintTicket printTicket, string DocumentName)
+        private void PrintFixedDocument_XPS(FixedDocument doc, string printerName, PrintTicket printTicket, string documentName)
         {
             using var localPrintServer = new LocalPrintServer();
             using var printQueue = localPrintServer.GetPrintQueue(printerName);
             var writer = PrintQueue.CreateXpsDocumentWriter(printQueue);
             // The job description is set on the queue before writing so the spooled job carries
             // the document name.
-            printQueue.CurrentJobSettings.Description = DocumentName;
+            printQueue.CurrentJobSettings.Description = documentName;
 
 
             writer.WritingProgressChanged += Writer_WritingProgressChanged;
@@ -189,7 +189,7 @@ namespace WinPrinterOutput
                 PrintProgress?.Invoke(this, (SuccessStatus.IsPrinting, $"Spooling {e.Number} of {total}"));
         }
 
-        private void PrintFixedDocument1(FixedDocument doc, string printerName, PrintTicket printTicket)
+        private void PrintFixedDocumentToJobStream(FixedDocument doc, string printerName, PrintTicket printTicket)
         {
             var localPrintServer = new LocalPrintServer();
             var printQueue = localPrintServer.GetPrintQueue(printerName);

@@ -8,14 +8,6 @@ using System.Windows.Media.Imaging;
 
 namespace WinPrinterOutput
 {
-    using System;
-    using System.IO;
-    using System.Linq;
-    using System.Threading;
-    using System.Windows;
-    using System.Windows.Media;
-    using System.Windows.Media.Imaging;
-
     /// <summary>
     /// Loads images with retries and rotates, scales and crops them to a product pixel size.
     /// </summary>
@@ -194,22 +186,22 @@ namespace WinPrinterOutput
         /// Returns None for square products or images; otherwise rotates only when the orientations
         /// differ, Left for portrait images.
         /// </summary>
-        private static RotateDirection IsRotate(int pixelHeight, int pixelWidth, IntSize prodRectPx)
+        private static RotateDirection GetRotateDirection(int pixelHeight, int pixelWidth, IntSize prodRectPx)
         {
-            var isV = pixelHeight >= pixelWidth;
+            var isImageVertical = pixelHeight >= pixelWidth;
 
             if(prodRectPx.Height.Equals(prodRectPx.Width))
                 return RotateDirection.None;
 
-            var prodV = prodRectPx.Height > prodRectPx.Width;
+            var isProductVertical = prodRectPx.Height > prodRectPx.Width;
             
             if (pixelHeight == pixelWidth)
                 return RotateDirection.None;
 
-            if(isV == prodV)
+            if(isImageVertical == isProductVertical)
                 return RotateDirection.None;
 
-            return isV ? RotateDirection.Left : RotateDirection.Right;
+            return isImageVertical ? RotateDirection.Left : RotateDirection.Right;
         }
 
         /// <summary>
@@ -218,7 +210,7 @@ namespace WinPrinterOutput
         /// </summary>
         private static (double ratio, RotateDirection rotate) GetImageRatio(int pixelHeight, int pixelWidth, IntSize prodRectPx, bool fill)
         {
-            var rotate = IsRotate(pixelHeight, pixelWidth, prodRectPx);
+            var rotate = GetRotateDirection(pixelHeight, pixelWidth, prodRectPx);
 
             if(rotate != RotateDirection.None)
                 (pixelWidth, pixelHeight) = (pixelHeight, pixelWidth);
@@ -276,7 +268,7 @@ namespace WinPrinterOutput
             var calcFactor = Math.Min(sizeRatio, imgRatio) / Math.Max(sizeRatio, imgRatio);
 
             // Keeps full height and centres a narrower width, the odd pixel going to the right.
-            void GetHeight()
+            void TrimWidth()
             {
                 rect.Height = pixelHeight;
                 rect.Width = (int)Math.Round(pixelWidth * calcFactor, MidpointRounding.ToEven);
@@ -286,7 +278,7 @@ namespace WinPrinterOutput
                 rect.X = (pixelWidth - rect.Width) / 2;
             }
 
-            void GetWidth()
+            void TrimHeight()
             {
                 rect.Width = pixelWidth;
                 rect.Height = (int)Math.Round(pixelHeight * calcFactor, MidpointRounding.ToEven);
@@ -300,18 +292,18 @@ namespace WinPrinterOutput
             if (pixelHeight == pixelWidth)
             {
                 if (productSizeScalePx.Width > productSizeScalePx.Height)
-                    GetWidth();
+                    TrimHeight();
                 else
-                    GetHeight();
+                    TrimWidth();
 
                 return rect;
             }
             
             // Trims the height when the image is relatively taller than the product, else the width.
             if ((double)pixelHeight / pixelWidth > (double)productSizeScalePx.Height / productSizeScalePx.Width)
-                GetWidth();
+                TrimHeight();
             else
-                GetHeight();
+                TrimWidth();
 
             return rect;
         }

@@ -4,9 +4,9 @@ namespace WinPrinterOutput
 {
     public static class SizeExtensions
     {
-        public static Size Rotate(this Size intSize)
+        public static Size Rotate(this Size size)
         {
-            return new Size(intSize.Height, intSize.Width);
+            return new Size(size.Height, size.Width);
         }
         public static bool IsPortrait(this Size size)
         {

@@ -142,14 +142,14 @@ namespace WinPrinterOutput
             var imagePreparer = new ImagePreparer(new WinPrintImageImageProcess(new ImageHelpers(), new ProfileSettings() { AddProfile = false, UseIccProfile = ProfileOption.None }, false, false, cancellationTokenSource.Token), cancellationTokenSource.Token);
             // Turned off here regardless of what GetCropParameter returned.
             cropParameter.Fill2Product = false;
-            var yy = await imagePreparer.GetBitmapSources(images, cropParameter, dpi, false);
+            var bitmapSources = await imagePreparer.GetBitmapSources(images, cropParameter, dpi, false);
             Rect pageRect96 = GetPageRect96(printDlg.PrintQueue, printDlg.PrintTicket);
             FixedDocumentPaginator documentPaginator = new FixedDocumentPaginator(printDlg.PrintQueue?.FullName ?? string.Empty, printDlg.PrintTicket);
             documentPaginator.PrintProgress += (object sender, (SuccessStatus successStatus, string message) args) =>
             {
                 progress?.Invoke(this, new WinPrintEventArgs { Message = args.message });
             };
-            documentPaginator.Print(pageName, yy, pageRect96.Width, pageRect96.Height, pageRect96.X, pageRect96.Y, cancellationTokenSource.Token);
+            documentPaginator.Print(pageName, bitmapSources, pageRect96.Width, pageRect96.Height, pageRect96.X, pageRect96.Y, cancellationTokenSource.Token);
         }
 
         /// <summary>

@@ -82,7 +82,7 @@ namespace WinPrinterOutput
         {
             // If the page is less than 11 units (1/96 inch) larger than the product in both
             // directions, the image is centred whatever the constructor set.
-            double cb96 = 11d;
+            double centringMargin96 = 11d;
 
             // Example: a 794 x 1123 page at 300 dpi is 794 * 300 / 96 = 2481.25 by 3509.375 pixels
             // before IntSize is applied.
@@ -92,7 +92,7 @@ namespace WinPrinterOutput
             Rect GetImageInProductRect()
             {
                 
-                if (pageSize96.Width - productSize96.Width < cb96 && pageSize96.Height - productSize96.Height < cb96)
+                if (pageSize96.Width - productSize96.Width < centringMargin96 && pageSize96.Height - productSize96.Height < centringMargin96)
                 {
                     // Decided for this call only; the instance keeps what the constructor set.
                     centreImage = true;
