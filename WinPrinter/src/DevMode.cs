@@ -75,7 +75,7 @@ public static class DevMode
     public static string[] GetPrinterNames()
     {
         using var printQueues = GetPrintQueueCollection();
-        return printQueues.Select(printer => printer.FullName).ToList().ToArray();
+        return printQueues.Select(printer => printer.FullName).ToArray();
     }
 
     private static PrintQueueCollection GetPrintQueueCollection()

@@ -63,8 +63,6 @@ namespace WinPrinterOutput
 
             try
             {
-                var total = bitmaps.Count;
-                var totalCount = 0;
                 // Cancellation is only checked between pages and before submitting; once Write
                 // starts the job is not stopped here.
                 if (token.IsCancellationRequested) return;
@@ -73,8 +71,6 @@ namespace WinPrinterOutput
                 {
                     if (token.IsCancellationRequested)
                         return;
-
-                    totalCount++;
 
                     // The bitmap is created on another thread, so it must be frozen before the STA
                     // thread can use it.

@@ -3,7 +3,6 @@ using System.Windows.Media.Imaging;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using WinPrinterOutput;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -53,7 +52,7 @@ namespace WinPrinterOutput
                     int newPageNumber = 0;
                     try
                     {
-                        for (int copy = 0; copy < (job.Quantity); copy++)
+                        for (int copy = 0; copy < job.Quantity; copy++)
                         {
                             BitmapSource bmi;
                             // A job with no file name prints blank pages instead of failing to

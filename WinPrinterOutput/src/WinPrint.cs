@@ -71,8 +71,7 @@ namespace WinPrinterOutput
 
             totalPages = 0;
             PrintCapabilities printCapabilities = printQueue.GetPrintCapabilities(printTicket);
-            // The cast to object forces a reference null check on the imageable area.
-            if ((object)printCapabilities.PageImageableArea == null) return false;
+            if (printCapabilities.PageImageableArea == null) return false;
             PrintDialog printDlg = new()
             {
                 PrintTicket = printTicket,
@@ -250,14 +249,14 @@ namespace WinPrinterOutput
             // it turns 90 degrees, or -90 when inverted.
             if (width > height && bi.Width >= bi.Height)
             {
-                return invert == true ? Rotate(bi, 180) : bi;
+                return invert ? Rotate(bi, 180) : bi;
             }
             if (width < height && bi.Width <= bi.Height)
             {
-                return invert == true ? Rotate(bi, 180) : bi;
+                return invert ? Rotate(bi, 180) : bi;
             }
             rotated = true;
-            return invert == true ? Rotate(bi, -90) : Rotate(bi, 90); ;
+            return invert ? Rotate(bi, -90) : Rotate(bi, 90);
         }
         private static BitmapSource Rotate(BitmapSource bi, int rotation)
         {

@@ -51,16 +51,11 @@ namespace WinPrinterOutput
             var (bitmapSource, _) = _imageHelpers.GetBitmapsource(frame, inputColorContext, _profileSettings,
                 cropParameter.ProductSizePx, printJobInvert, printJobAdjustValues, true);
 
-            Rect r = cropParameter.ImageInProdRect96;
-
-            var wbm = GetWriteableBitmap(bitmapSource, r, cropParameter, dpi, pageNumber);
-            return wbm;
+            return GetWriteableBitmap(bitmapSource, cropParameter.ImageInProdRect96, cropParameter, dpi, pageNumber);
         }
 
         public BitmapSource GetBlankPage(IWinPrintImageProcessor.CropParameter cropParameter, int dpi)
         {
-            // This colour context is never used; the page is only sized and returned.
-            ColorContext whlitecolorContext = new(PixelFormats.Pbgra32);
             IntSize fullPageSizePx = cropParameter.FullPagePrintablePx;
             // A new WriteableBitmap starts with every byte zero, which in Pbgra32 is fully
             // transparent.
@@ -182,7 +177,7 @@ namespace WinPrinterOutput
         /// <returns>Printable writeable bitmap.</returns>
         private WriteableBitmap GetWriteableBitmap(BitmapSource src, Rect imageInProdRect96, IWinPrintImageProcessor.CropParameter cropParameter, int dpi, int pageNumber)
         {
-            // 01. Create WriteableBitmap with dimensions as production page (printer page size).
+            // Create WriteableBitmap with dimensions as production page (printer page size).
             int imageWidthPx = cropParameter.FullPagePrintablePx.Width; 
             int imageHeightPx = cropParameter.FullPagePrintablePx.Height;
 
@@ -191,14 +186,12 @@ namespace WinPrinterOutput
             // Lock and Unlock stay nested.
             wb.Lock();
 
-            // 02. Drawing product image at its position in production page (in pixels).
+            // Drawing product image at its position in production page (in pixels).
             try
             {
-                //16
-                var dpiX = dpi / 96d;
                 // Example: at 300 dpi, one 1/96-inch unit is 3.125 pixels.
-                var rect96ToPxRatio = dpiX; 
-                //17 RECTANGLE of product image in production page in pixels (PRINT)
+                var rect96ToPxRatio = dpi / 96d;
+                // RECTANGLE of product image in production page in pixels (PRINT)
                 Int32Rect arrayPrintRect =
                     new (
                         (int)Math.Round(imageInProdRect96.X * rect96ToPxRatio),
@@ -224,14 +217,14 @@ namespace WinPrinterOutput
                     );
                     src.Freeze();
                 }
-                //22 Number of bytes in row of product image
+                // Number of bytes in row of product image
                 var sourceWidthB = arrayPrintRect.Width * ((wb.Format.BitsPerPixel + 7) / 8); // + 7 - ceil by division on 8
                 
-                //23 Array of product image pixels
+                // Array of product image pixels
                 var sourceArray = new byte[sourceWidthB * arrayPrintRect.Height];
-                //24 Data from image source (0,0 to picture width, picture height) to array of product image pixels
+                // Data from image source (0,0 to picture width, picture height) to array of product image pixels
                 src.CopyPixels(sourceArray, sourceWidthB,0);
-                //25 Writting array of product image pixels from sourceArray to product sized area on production page of WriteableBitmapon place at array with (position x, position y, product image width, product image height)
+                // Writting array of product image pixels from sourceArray to product sized area on production page of WriteableBitmapon place at array with (position x, position y, product image width, product image height)
                 wb.WritePixels(arrayPrintRect,
                     sourceArray, sourceWidthB, 0); 
                 // Drawn after the image so the number sits on top; a page number of 0 or less
@@ -348,30 +341,30 @@ namespace WinPrinterOutput
              int dxCorrection96 = -25; // small blank border on page to allow for taping
              int dyCorrection96 = -25; // small blank border on page to allow for taping
              
-             double widthPx = (int)Math.Ceiling(txt.Width * wb.DpiX / 96);
-             double heightPx = (int)Math.Ceiling(txt.Height * wb.DpiY / 96);
+             int widthPx = (int)Math.Ceiling(txt.Width * wb.DpiX / 96);
+             int heightPx = (int)Math.Ceiling(txt.Height * wb.DpiY / 96);
 
              Int32Rect arrayPrintRect;
              using (var dc = dv.RenderOpen())
              {
                  dc.DrawRectangle(Brushes.LightGray, null, new Rect(0, 0, txt.Width, txt.Height));
                  dc.DrawText(txt, new System.Windows.Point(0, 0));
-                 arrayPrintRect = new(0,0,(int)widthPx, (int)heightPx);
+                 arrayPrintRect = new(0,0,widthPx, heightPx);
              }
 
 
-             RenderTargetBitmap rtb = new RenderTargetBitmap((int)widthPx, (int)heightPx, wb.DpiX, wb.DpiY, PixelFormats.Pbgra32);
+             RenderTargetBitmap rtb = new RenderTargetBitmap(widthPx, heightPx, wb.DpiX, wb.DpiY, PixelFormats.Pbgra32);
              rtb.Render(dv);
              
              // Measured from the right edge and moved left by the box width and the border
              // correction.
-             int xPos = (int)(dxCorrection96 * wb.DpiX / 96) + (int)(productRect96.Right * wb.DpiX / 96) - (int)widthPx;
-             int yPos = (int)(dyCorrection96 * wb.DpiY / 96) + (int)(productRect96.Bottom * wb.DpiY / 96) - (int)heightPx;
+             int xPos = (int)(dxCorrection96 * wb.DpiX / 96) + (int)(productRect96.Right * wb.DpiX / 96) - widthPx;
+             int yPos = (int)(dyCorrection96 * wb.DpiY / 96) + (int)(productRect96.Bottom * wb.DpiY / 96) - heightPx;
 
              wb.Lock();
              rtb.CopyPixels(arrayPrintRect, wb.BackBuffer + yPos * wb.BackBufferStride + xPos * 4,
-                 wb.BackBufferStride * (int)heightPx, wb.BackBufferStride);
-             wb.AddDirtyRect(new Int32Rect(xPos, yPos, (int)widthPx, (int)heightPx));
+                 wb.BackBufferStride * heightPx, wb.BackBufferStride);
+             wb.AddDirtyRect(new Int32Rect(xPos, yPos, widthPx, heightPx));
              wb.Unlock();
          }
          
