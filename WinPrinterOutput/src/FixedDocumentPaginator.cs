@@ -25,7 +25,7 @@ namespace WinPrinterOutput
     {
         private readonly string _printerName;
         private readonly PrintTicket _printTicket;
-        public event EventHandler<(SuccessStatus status, string document)>? PrintProgress;
+        public event EventHandler<(SuccessStatus status, string message)>? PrintProgress;
         /// <summary>
         /// Set before the worker starts so the spooling callback can report "N of total".
         /// </summary>

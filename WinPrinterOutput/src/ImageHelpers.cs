@@ -51,7 +51,7 @@ namespace WinPrinterOutput
             {
                 fileBytes = File.ReadAllBytes(fileName);
             }
-            catch (Exception _)
+            catch (Exception)
             {
                 if (count < 0)
                     throw;
